@@ -1125,9 +1125,11 @@ namespace KSPAssets.KSPedia
 			}
 
 			// Look for previous category
+			Category from = cat;
 			while ((cat = GetCategoryPrevious(cat)) != null)
 			{
-				Screen s = GetScreenLast(cat);
+				// A root reached from one of its subcategories gives its own last screen
+				Screen s = cat.subcategories.Contains(from) ? (cat.screens.Count > 0 ? GetScreen(cat.screens[cat.screens.Count - 1]) : null) : GetScreenLast(cat);
 				if (s != null)
 				{
 					return s;

@@ -609,7 +609,7 @@ namespace KSPAssets.Loaders
 			if (bundleDefinition == null)
 				return null;
 
-			AssetDefinition assetDefinition = bundleDefinition.GetAssetWithPath(assetUrl);
+			AssetDefinition assetDefinition = bundleDefinition.GetAssetWithUrl(assetUrl);
 			if (assetDefinition == null)
 			{
 				Debug.LogError("AssetLoader: Cannot find asset with path '" + assetUrl + "' in bundle '" + bundleDefinition.name + "'");
