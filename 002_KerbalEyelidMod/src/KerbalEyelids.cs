@@ -182,7 +182,7 @@ public class KerbalEyelids : MonoBehaviour
 
     private void OnCrewBoard(GameEvents.FromToAction<Part, Part> data)
     {
-        KerbalEVA kerbalEVA = data.to.FindModelComponent<KerbalEVA>();
+        KerbalEVA kerbalEVA = data.from.FindModelComponent<KerbalEVA>();
         if (kerbalEVA != null)
             RemoveEyelidsFromModel(kerbalEVA.gameObject);
     }
