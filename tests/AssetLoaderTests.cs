@@ -128,6 +128,24 @@ namespace Tests
         }
 
         [Fact]
+        public void DependencyThatIsNoBundleIsReportedAndTheAssetStillLoads()
+        {
+            Scan();
+            File.WriteAllText(Path.Combine(game, "GameData", "Squad", "squadcore.ksp"), "not a zip");
+            AssetLoader.Loader loaded = null;
+
+            string log = Helpers.Output(() =>
+            {
+                AssetLoader.LoadAssets(l => loaded = l, AssetLoader.GetAssetDefinitionWithUrl("mymod/plugin"));
+                Program.RunUntil(() => loaded != null);
+            });
+
+            Assert.Contains("[Error] AssetLoader: Dependency bundle is null", log);
+            Assert.Contains("[Error] AssetLoader: Dependency bundles were not loaded correctly", log);
+            Assert.NotNull(loaded.objects[0]);
+        }
+
+        [Fact]
         public void CodeAssetLoaderLoadsEachDllAssetAsAnAssembly()
         {
             Scan();

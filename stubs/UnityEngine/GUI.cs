@@ -5,14 +5,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class GUIStyle
-    {
-        public string name = "";
-    }
+    public class GUIStyle { }
 
     public class GUISkin
     {
-        public readonly GUIStyle window = new GUIStyle { name = "window" };
+        public readonly GUIStyle window = new GUIStyle();
     }
 
     public class GUILayoutOption

@@ -100,7 +100,7 @@ namespace UnityEngine
         public Transform transform { get { return (Transform)components[0]; } }
         public int layer { get; set; }
         public bool activeSelf { get { return active; } }
-        public bool activeInHierarchy { get { return active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
+        internal bool activeInHierarchy { get { return active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
 
         public void SetActive(bool value) { active = value; }
 
@@ -130,7 +130,7 @@ namespace UnityEngine
             return c;
         }
 
-        public Component GetComponent(Type type) { return components.FirstOrDefault(type.IsInstanceOfType); }
+        internal Component GetComponent(Type type) { return components.FirstOrDefault(type.IsInstanceOfType); }
         public T GetComponent<T>() where T : Component { return components.OfType<T>().FirstOrDefault(); }
 
         /// <summary>

@@ -854,7 +854,7 @@ namespace KSPAssets.Loaders
 							AssetBundle depBundle = DownloadHandlerAssetBundle.GetContent(uwr);
 
 
-							if (bundleDef == null)
+							if (depBundle == null)
 							{
 								Debug.LogError("AssetLoader: Dependency bundle is null");
 								break;
