@@ -79,7 +79,7 @@ namespace AssetsHost
                 Host.Frame(FrameTime);
         }
 
-        public static void Command(HostController kspedia, string line)
+        private static void Command(HostController kspedia, string line)
         {
             string[] words = line.Trim().Split(new[] { ' ' }, 2);
             string arg = words.Length > 1 ? words[1].Trim() : "";
@@ -147,7 +147,7 @@ namespace AssetsHost
             }
         }
 
-        public static void PrintBundle(BundleDefinition bundle)
+        private static void PrintBundle(BundleDefinition bundle)
         {
             Console.WriteLine("Bundle " + bundle.name + " (urlName '" + bundle.urlName + "'" + (bundle.autoLoad ? ", autoload" : "") + ") at " + bundle.path);
             foreach (AssetDefinition asset in bundle.assets)
@@ -185,7 +185,7 @@ namespace AssetsHost
             return screen == null ? "-" : db.GetScreenUrl(screen);
         }
 
-        public static void PrintActive(HostController kspedia)
+        private static void PrintActive(HostController kspedia)
         {
             GameObject active = kspedia.Active;
             if (active == null)
