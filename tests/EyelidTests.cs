@@ -68,6 +68,10 @@ namespace Tests
         [Fact]
         public void ToolbarButtonOpensTheSleepToolListingKerbalsWithEyelidLogic()
         {
+            // Entered again just after a 60th frame, so no scan gives EyelidLogic before the first look.
+            while (Time.frameCount % 60 != 0)
+                Flight.Frames(1);
+            Flight.Start(new[] { "Bob", "Alice" });
             Button<EyelidMaster>().Click();
             Flight.Frames(1);
             Assert.Equal(new[] { "[Kerbal Sleep Tool]", "  (Close)" }, Host.GuiLines);
@@ -110,6 +114,10 @@ namespace Tests
             Flight.Gee(7);
             Flight.Frames(20);
             Assert.True(Animator("Bob").enabled);
+            // A blink running when the g-force rises ends by opening the lids; let one start and end first.
+            while (!Lid("Bob").gameObject.activeSelf)
+                Flight.Frames(1);
+            Flight.Frames(10);
             Flight.Gee(7.1);
             Flight.Frames(11);
             Assert.Equal((1.015f, false, false), (Lid("Bob").localScale.y, Animator("Bob").enabled, Animator("Alice").enabled));
@@ -175,11 +183,12 @@ namespace Tests
         public void EachEyelidBlinksEveryThreeToEightSecondsForAFifthOfASecond()
         {
             SkinnedMeshRenderer eyelid = Named("Bob", "KerbalEyelid")[0].GetComponent<SkinnedMeshRenderer>();
-            List<float> shown = Watch(() => eyelid.enabled, 20);
-            float[] starts = shown.Where((t, i) => i > 0 && t - shown[i - 1] > 0.03f).ToArray();
+            // The third blink comes by 24 s at the latest; a second more lets the last one counted end.
+            List<float> shown = Watch(() => eyelid.enabled, 25.5f);
+            float[] starts = shown.Where((t, i) => i > 0 && t - shown[i - 1] > 0.03f && t < 24.5f).ToArray();
 
             Assert.InRange(shown[0], 0, 0.03f);
-            Assert.InRange(starts.Length, 2, 6);
+            Assert.InRange(starts.Length, 2, 7);
             foreach (float start in starts)
                 Assert.InRange(shown.Count(t => t >= start && t < start + 1), 10, 11);
         }
@@ -239,8 +248,9 @@ namespace Tests
         [Fact]
         public void AwakeTheModelsShowForAThirdOfABlinkEveryTwoToSixSeconds()
         {
-            List<float> shown = Watch(() => Eyelids("Bob").activeSelf, 12.5f);
-            float[] starts = shown.Where((t, i) => i == 0 || t - shown[i - 1] > 0.03f).ToArray();
+            // A second past the blinks counted lets the last one end.
+            List<float> shown = Watch(() => Eyelids("Bob").activeSelf, 13.5f);
+            float[] starts = shown.Where((t, i) => (i == 0 || t - shown[i - 1] > 0.03f) && t < 12.5f).ToArray();
 
             Assert.InRange(starts.Length, 2, 6);
             Assert.InRange(starts[0], 1.95f, 6.05f);
