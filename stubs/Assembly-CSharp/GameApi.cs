@@ -13,13 +13,8 @@ public class KSPAddon : Attribute
     public enum Startup { Flight = 7 }
 
     public readonly Startup startup;
-    public readonly bool once;
 
-    public KSPAddon(Startup startup, bool once)
-    {
-        this.startup = startup;
-        this.once = once;
-    }
+    public KSPAddon(Startup startup, bool once) { this.startup = startup; }
 }
 
 public delegate void Callback();
@@ -102,16 +97,11 @@ public class GameDatabase
     }
 
     /// <summary>
-    /// A texture of the PNG file's size; null when there is no such file.
+    /// A texture named by its url; null when there is no such file.
     /// </summary>
     public Texture2D GetTexture(string url, bool asNormalMap)
     {
-        string file = FilePath(url, ".png");
-        if (!File.Exists(file))
-            return null;
-        byte[] png = File.ReadAllBytes(file);
-        Func<int, int> bigEndian = at => png[at] << 24 | png[at + 1] << 16 | png[at + 2] << 8 | png[at + 3];
-        return new Texture2D(bigEndian(16), bigEndian(20)) { name = url };
+        return File.Exists(FilePath(url, ".png")) ? new Texture2D { name = url } : null;
     }
 
     /// <summary>

@@ -14,12 +14,7 @@ namespace UnityEngine
 {
     public class Texture : Object { }
 
-    public class Texture2D : Texture
-    {
-        public readonly int width, height;
-
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-    }
+    public class Texture2D : Texture { }
 
     public class Shader : Object
     {
@@ -28,9 +23,7 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public readonly Shader shader;
-
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
 
         public Texture mainTexture { get; set; }
         public Color color { get; set; }
