@@ -56,9 +56,12 @@ namespace Tests
             lost.dependencyNames.Add("nowhere.ksp");
             AddBundle(Path.Combine("Lost", "lost.ksp"), lost);
             File.WriteAllText(Path.Combine(game, "GameData", "broken.ksp"), "not a zip");
+            // A core file that cannot be read: the scan goes on to the files after it.
+            File.CreateSymbolicLink(Path.Combine(game, "GameData", "Squad", "gone.ksp"), Path.Combine(game, "gone"));
 
             string log = Scan();
 
+            Assert.Contains("[Error] AssetLoader - WWW error: Cannot connect to destination host", log);
             Assert.Contains("[Error] AssetLoader: Bundle is null", log);
             Assert.Contains("5 bundle definitions loaded", log);
             Assert.NotNull(AssetLoader.GetBundleDefinition("Auto/kspedia_core_auto"));
@@ -125,6 +128,15 @@ namespace Tests
             Assert.Equal(new[] { "squadcore.ksp" }, AssetLoader.LoadedBundles.Select(b => b.name));
             AssetLoader.UnloadBundles();
             Assert.Empty(AssetLoader.LoadedBundles);
+
+            // A bundle unloaded after its own batch is opened again as a later batch's dependency.
+            AssetLoader.Loader rockets = null;
+            string[] open = null;
+            AssetLoader.LoadAssets(l => rockets = l, false, AssetLoader.GetAssetDefinitionWithUrl("kspedia/rockets"));
+            Program.RunUntil(() => rockets != null);
+            AssetLoader.LoadAssets(l => open = AssetLoader.LoadedBundles.Select(b => b.name).ToArray(), false, plugin);
+            Program.RunUntil(() => open != null);
+            Assert.Equal(new[] { "squadcore.ksp", "mymod.ksp" }, open);
         }
 
         [Fact]

@@ -45,6 +45,14 @@ namespace Tests
             Assert.Equal("Rockets (by MyMod)", db.GetScreen("Rockets").GetText("Title").text);
             Assert.Equal("assets/kspedia/rockets.prefab", db.GetScreen("Rockets").assetPath);
             Assert.Equal(new[] { "Vehicles", "Mods" }, db.GetRootCategoryNames());
+
+            // With no databases and no code assets to load, both still report ready.
+            string empty = Helpers.TempFolder();
+            Directory.CreateDirectory(Path.Combine(empty, "GameData", "Squad"));
+            HostController none = null;
+            Helpers.Output(() => none = Program.Start(empty));
+            Assert.True(none.DatabaseReady);
+            Assert.True(CodeAssetLoader.Instance.Ready);
         }
 
         [Fact]
@@ -82,6 +90,8 @@ namespace Tests
         public void LinkButtonShowsItsScreen()
         {
             Show("Rockets");
+            // A second controller removes itself and leaves the first one working.
+            Helpers.Output(() => new GameObject("Second").AddComponent<HostController>());
             kspedia.Active.GetComponentsInChildren<Button>().Single().onClick.Invoke();
             Program.RunUntil(() => kspedia.ActiveName == "Engines");
 

@@ -16,9 +16,9 @@ namespace KSPAssets
     {
         public void Save(string path)
         {
-            // A bare file name gives an empty directory name, and CreateDirectory throws on that.
+            // A bare file name gives an empty directory name: the file goes in the current one.
             string directoryName = System.IO.Path.GetDirectoryName(path);
-            if (!System.IO.Directory.Exists(directoryName))
+            if (directoryName != "" && !System.IO.Directory.Exists(directoryName))
             {
                 System.IO.Directory.CreateDirectory(directoryName);
             }

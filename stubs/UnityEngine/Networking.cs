@@ -1,5 +1,5 @@
 // Stand-in for the engine's (Unity's) web requests, for "file://" URLs only: the request reads the
-// file; a missing file is a network error.
+// file; a missing file (or a link to one) is a network error.
 using System;
 using System.IO;
 
@@ -20,10 +20,14 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            if (File.Exists(path))
+            try
+            {
                 data = File.ReadAllBytes(path);
-            else
+            }
+            catch (IOException)
+            {
                 error = "Cannot connect to destination host";
+            }
             isDone = true;
             return new UnityWebRequestAsyncOperation { isDone = true };
         }

@@ -74,6 +74,10 @@ namespace KSPAssets.KSPedia
 
 		private void OnDestroy()
 		{
+			// A second controller that removed itself in Awake leaves the first one alone.
+			if (Instance != this)
+				return;
+
 			HideScreen();
 
             // Cleared after HideScreen so no caller reaches a destroyed controller through
@@ -128,12 +132,13 @@ namespace KSPAssets.KSPedia
 			{
 				AssetLoader.LoadAssets(OnAssetsLoaded, assets.ToArray());
 			}
+			else
+				yield break;
 
 			loader = null;
 
-			// CompileDatabase resets loader and then waits for a callback to fill it, so with no
-			// matching databases (no LoadAssets call) this loop only ends if another load's
-			// callback sets loader.
+			// CompileDatabase resets loader and then waits for the callback of its LoadAssets call
+			// to fill it.
 			while (loader == null)
 				yield return null;
 

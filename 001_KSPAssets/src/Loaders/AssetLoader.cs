@@ -103,14 +103,14 @@ namespace KSPAssets.Loaders
 			Debug.Log("AssetLoader: Loading bundle definitions");
 
 			coreAndAutoloadDefinitions = new List<BundleDefinition>();
+			amountAutoLoadBundles = 0;
 			ready = false;
 
 			DirectoryInfo coreDir = new DirectoryInfo(Path.Combine(CreateApplicationPath(assetDirectory), coreDirectory));
 			FileInfo[] coreFiles = coreDir.GetFiles("*." + assetExtension, SearchOption.AllDirectories);
 			DirectoryInfo coreExpDir = new DirectoryInfo(Path.Combine(CreateApplicationPath(assetDirectory), coreExpansionsDirectory));
-			// Lists files from coreDir, not coreExpDir, so these are the same files as coreFiles
-			// and AddAssetFiles drops them all as duplicates.
-			FileInfo[] coreExpFiles = coreDir.GetFiles("*." + assetExtension, SearchOption.AllDirectories);
+			// The expansions folder may be absent; its files come after the core files.
+			FileInfo[] coreExpFiles = coreExpDir.Exists ? coreExpDir.GetFiles("*." + assetExtension, SearchOption.AllDirectories) : new FileInfo[0];
 			DirectoryInfo assetDir = new DirectoryInfo(CreateApplicationPath(assetDirectory));
 			FileInfo[] assetFiles = assetDir.GetFiles("*." + assetExtension, SearchOption.AllDirectories);
 			// Core files come first, so their definitions sit at lower indices than expansion and
@@ -139,9 +139,8 @@ namespace KSPAssets.Loaders
 					if (uwr.isNetworkError || uwr.isHttpError || !string.IsNullOrEmpty(uwr.error))
 					{
 						Debug.LogError("AssetLoader - WWW error: " + uwr.error);
-						// A failed request ends the whole scan, not just this file. Later files
-						// are never read, but the lists are still compiled from what was found.
-						break;
+						// A failed request skips this file only; the scan goes on with the next.
+						continue;
 					}
 
 					AssetBundle bundle = DownloadHandlerAssetBundle.GetContent(uwr);
@@ -758,9 +757,9 @@ namespace KSPAssets.Loaders
 							if (uwr.isNetworkError || uwr.isHttpError || !string.IsNullOrEmpty(uwr.error))
 							{
 								Debug.LogError("AssetLoader - WWW error: " + uwr.error);
-								// On failure this break leaves the whole batch, but onFinished
-								// still fires with the entries left null.
-								break;
+								// On failure this entry stays null and the batch goes on;
+								// onFinished still fires.
+								continue;
 							}
 
 							bundle = DownloadHandlerAssetBundle.GetContent(uwr);
@@ -807,6 +806,7 @@ namespace KSPAssets.Loaders
 					if (mainAssets[i] != null)
 					{
 						LoadedBundles.Remove(mainAssets[i]);
+						loadedBundleDefinitions.RemoveAll(d => d.urlName == mainAssets[i].name);
 						mainAssets[i].Unload(false);
 					}
 				}
@@ -848,7 +848,7 @@ namespace KSPAssets.Loaders
 							if (uwr.isNetworkError || uwr.isHttpError || !string.IsNullOrEmpty(uwr.error))
 							{
 								Debug.LogError("AssetLoader - WWW error: " + uwr.error);
-								break;
+								continue;
 							}
 
 							AssetBundle depBundle = DownloadHandlerAssetBundle.GetContent(uwr);
@@ -857,7 +857,7 @@ namespace KSPAssets.Loaders
 							if (depBundle == null)
 							{
 								Debug.LogError("AssetLoader: Dependency bundle is null");
-								break;
+								continue;
 							}
 
 							loadedBundles.Add(depBundle);

@@ -64,10 +64,12 @@ namespace KSPAssets.Loaders
         private IEnumerator CompileAllAsync()
         {
             AssetDefinition[] assetDefinitions = AssetLoader.GetAssetDefinitionsWithType("dll");
-            // LoadAssets returns false when there are no dll assets, in which case ready stays
-            // false.
+            // LoadAssets returns false when there are no dll assets: there is nothing to load.
             if (!AssetLoader.LoadAssets(OnAsyncTextAssetLoaded, assetDefinitions))
+            {
+                ready = true;
                 yield break;
+            }
 
             // Cleared before waiting so the callback's assignment is the signal. If the load
             // routine was already running with its own batches, this waits for that routine to
