@@ -138,6 +138,13 @@ namespace Tests
             GameEvents.onGUIApplicationLauncherReady.Fire();
             GameEvents.onGUIApplicationLauncherReady.Fire();
             Assert.Single(ApplicationLauncher.Instance.buttons, b => b.onTrue.Target is EyelidMaster);
+
+            // Flight left before the launcher's destroyed event: the next flight's button still works.
+            Host.Clear();
+            Flight.Start(new[] { "Bob" });
+            Button<EyelidMaster>().Click();
+            Flight.Frames(1);
+            Assert.Contains("[Kerbal Sleep Tool]", Host.GuiLines);
         }
     }
 
@@ -147,18 +154,23 @@ namespace Tests
 
         private static int Eyelids(string crew) { return Named(crew, "KerbalEyelid").Length; }
 
+        private static bool[] Shown(string crew) { return Named(crew, "KerbalEyelid").Select(e => e.GetComponent<SkinnedMeshRenderer>().enabled).ToArray(); }
+
         [Fact]
         public void WindowTogglesEyelidsOnTheEyesInThatCrewMembersPart()
         {
             Assert.True(Eyelids("Bob") > 0);
-            Flight.Frames(5);
-            int atStart = Eyelids("Bob");
+            // The eyelids made at start are hidden once they have blinked.
+            while (Shown("Alice").Contains(true))
+                Flight.Frames(1);
             Flight.Member("Bob").rosterStatus = ProtoCrewMember.RosterStatus.Available;
             Button<KerbalEyelids>().Click();
             Click("Kerbal Eyelids", "Alice");
 
             Assert.Equal(new[] { "[Kerbal Eyelids]", "[x] Alice", "(Close)" }, Host.GuiLines);
-            Assert.True(Eyelids("Alice") > atStart);
+            // One eyelid on each eye, shown.
+            Assert.Equal(new[] { "eyeball_left", "eyeball_right" }, Named("Alice", "KerbalEyelid").Select(e => e.parent.name));
+            Assert.Equal(new[] { true, true }, Shown("Alice"));
             Assert.All(Named("Alice", "KerbalEyelid"), e => Assert.NotNull(e.GetComponent<SkinnedMeshRenderer>().sharedMesh));
 
             Click("Kerbal Eyelids", "Alice");
@@ -177,6 +189,8 @@ namespace Tests
             Flight.Gee(3.1);
             Flight.Frames(2);
             Assert.Equal(new[] { "[Kerbal Eyelids]", "[x] Bob", "[x] Alice", "(Close)" }, Host.GuiLines);
+            // Both crew members of the part sleep, and each eye still has one eyelid.
+            Assert.Equal(2, Eyelids("Bob"));
         }
 
         [Fact]
@@ -191,6 +205,10 @@ namespace Tests
             Assert.InRange(starts.Length, 2, 7);
             foreach (float start in starts)
                 Assert.InRange(shown.Count(t => t >= start && t < start + 1), 10, 11);
+
+            // Asleep, the eyelids stay shown through their blinks.
+            Flight.Gee(3.1);
+            Assert.Empty(Watch(() => Shown("Bob").Contains(false), 8.5f));
         }
 
         [Fact]
@@ -263,6 +281,14 @@ namespace Tests
         {
             UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectsOfType<KerbalEyelidsController>().Single().gameObject);
             Assert.Null(Button<KerbalEyelidsController>());
+
+            // Started before the launcher is ready, it adds its button once the launcher is.
+            ApplicationLauncher.SetReady(false);
+            new GameObject("KerbalEyelidsController").AddComponent<KerbalEyelidsController>();
+            Flight.Frames(1);
+            ApplicationLauncher.SetReady(true);
+            GameEvents.onGUIApplicationLauncherReady.Fire();
+            Assert.NotNull(Button<KerbalEyelidsController>());
 
             string log = Helpers.Output(() => Flight.Start(new[] { "Bob" }, Helpers.TempFolder()));
             Assert.Contains("[Log] [KerbalEyelids] Failed to load eyelids.mu", log);

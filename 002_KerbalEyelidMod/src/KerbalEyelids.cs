@@ -53,6 +53,7 @@ public class KerbalEyelids : MonoBehaviour
         GameEvents.onCrewKilled.Remove(OnCrewKilled);
         GameEvents.onGUIApplicationLauncherReady.Remove(OnToolbarReady);
         GameEvents.onGUIApplicationLauncherDestroyed.Remove(OnToolbarDestroyed);
+        OnToolbarDestroyed();
     }
 
     private void OnToolbarReady()
@@ -150,9 +151,8 @@ public class KerbalEyelids : MonoBehaviour
         List<GameObject> eyelids = new List<GameObject>(blinkTimers.Keys);
         foreach (GameObject eyelid in eyelids)
         {
-            // A destroyed eyelid compares equal to null under Unity's equality, yet its key stays
-            // in blinkTimers and is skipped on every frame.
-            if (eyelid == null) continue;
+            // A destroyed eyelid compares equal to null under Unity's equality; its key is removed.
+            if (eyelid == null) { blinkTimers.Remove(eyelid); continue; }
             if (Time.time >= blinkTimers[eyelid])
             {
                 StartCoroutine(BlinkOnce(eyelid));
@@ -162,15 +162,26 @@ public class KerbalEyelids : MonoBehaviour
     }
 
     /// <summary>
-    /// Shows the eyelid renderer for BLINK_DURATION seconds and then hides it. The null checks on
-    /// smr also handle an eyelid destroyed during the wait.
+    /// Shows the eyelid renderer for BLINK_DURATION seconds and then hides it, unless a crew member
+    /// of its part sleeps. The null checks on smr also handle an eyelid destroyed during the wait.
     /// </summary>
     private IEnumerator BlinkOnce(GameObject eyelid)
     {
         SkinnedMeshRenderer smr = eyelid.GetComponent<SkinnedMeshRenderer>();
         if (smr != null) smr.enabled = true;
         yield return new WaitForSeconds(BLINK_DURATION);
-        if (smr != null) smr.enabled = false;
+        if (smr != null) smr.enabled = IsAsleep(eyelid);
+    }
+
+    private bool IsAsleep(GameObject eyelid)
+    {
+        foreach (ProtoCrewMember crew in sleeping)
+        {
+            Part part = FindPartForCrew(crew);
+            if (part != null && eyelid.transform.IsChildOf(part.transform))
+                return true;
+        }
+        return false;
     }
 
     private void OnEVAStart(GameEvents.FromToAction<Part, Part> data)
@@ -222,7 +233,7 @@ public class KerbalEyelids : MonoBehaviour
         }
         else
         {
-            QueueEyelidApplication(crew);
+            queuedForEyelids.Remove(crew);
         }
     }
 
@@ -268,7 +279,7 @@ public class KerbalEyelids : MonoBehaviour
         foreach (Transform t in transforms)
         {
             if (t == null) continue;
-            if (t.name.ToLower().Contains("eye"))
+            if (t.name.ToLower().Contains("eye") && t.name != "KerbalEyelid")
                 ApplyEyelidsToTransform(t);
         }
     }
@@ -298,7 +309,7 @@ public class KerbalEyelids : MonoBehaviour
 
         foreach (SkinnedMeshRenderer smr in renderers)
         {
-            if (!smr.name.ToLower().Contains("eye")) continue;
+            if (!smr.name.ToLower().Contains("eye") || smr.name == "KerbalEyelid") continue;
             CreateEyelid(smr);
         }
     }
@@ -326,6 +337,14 @@ public class KerbalEyelids : MonoBehaviour
 
     private void CreateEyelid(SkinnedMeshRenderer baseEye)
     {
+        // An eye keeps one eyelid: applying again shows the one it has.
+        Transform made = baseEye.transform.Find("KerbalEyelid");
+        if (made != null)
+        {
+            made.GetComponent<SkinnedMeshRenderer>().enabled = true;
+            return;
+        }
+
         GameObject eyelid = new GameObject("KerbalEyelid");
         eyelid.transform.parent = baseEye.transform;
         eyelid.transform.localPosition = Vector3.zero;

@@ -22,6 +22,7 @@ public class KerbalEyelidsController : MonoBehaviour
         nextBlinkTime = Random.Range(2f, 6f);
         LoadIcon();
         SetupToolbar();
+        GameEvents.onGUIApplicationLauncherReady.Add(SetupToolbar);
     }
 
     void Update()
@@ -110,12 +111,11 @@ public class KerbalEyelidsController : MonoBehaviour
 
     private void HandleBlinking()
     {
-        // Any non-awake state latches eyesClosed to true, and only a finished Blink coroutine
-        // clears it. So after waking, eyelids stay shown until the next blink ends, 2 to 6 seconds
-        // later.
+        // Outside Awake the state itself shows the eyelids and no blink is left closed, so on
+        // waking they hide until the next blink.
         if (currentState != EyelidState.Awake)
         {
-            eyesClosed = true;
+            eyesClosed = false;
         }
         else
         {
@@ -200,7 +200,7 @@ public class KerbalEyelidsController : MonoBehaviour
 
     private void SetupToolbar()
     {
-        // If the launcher is not ready at Start, no button is added, because this runs only once.
+        // If the launcher is not ready at Start, the button is added when its ready event fires.
         if (KSP.UI.Screens.ApplicationLauncher.Ready && button == null)
         {
             button = KSP.UI.Screens.ApplicationLauncher.Instance.AddModApplication(
@@ -225,6 +225,7 @@ public class KerbalEyelidsController : MonoBehaviour
 
     void OnDestroy()
     {
+        GameEvents.onGUIApplicationLauncherReady.Remove(SetupToolbar);
         if (button != null)
             KSP.UI.Screens.ApplicationLauncher.Instance.RemoveModApplication(button);
     }

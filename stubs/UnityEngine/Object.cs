@@ -241,6 +241,13 @@ namespace UnityEngine
 
         public Vector3 forward { get { return rotation * new Vector3(0, 0, 1); } }
 
+        public Transform Find(string childName) { return children.FirstOrDefault(c => c.name == childName); }
+
+        /// <summary>
+        /// Whether this is that transform or one of its descendants.
+        /// </summary>
+        public bool IsChildOf(Transform ancestor) { return this == ancestor || (parent != null && parent.IsChildOf(ancestor)); }
+
         private Vector3 TransformPoint(Vector3 p)
         {
             Vector3 inParent = localRotation * new Vector3(p.x * localScale.x, p.y * localScale.y, p.z * localScale.z) + localPosition;

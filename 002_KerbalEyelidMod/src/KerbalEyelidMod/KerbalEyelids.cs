@@ -37,6 +37,7 @@ namespace KerbalEyelidMod {
         void OnDestroy() {
             GameEvents.onGUIApplicationLauncherReady.Remove(SetupBtn);
             GameEvents.onGUIApplicationLauncherDestroyed.Remove(RemoveBtn);
+            RemoveBtn();
         }
 
         void OnGUI() {
