@@ -309,7 +309,7 @@ namespace KSPAssets.KSPedia
 
 		private GameObject InstantiateScreen(GameObject prefab, KSPediaDatabase.Screen dbScreen)
 		{
-			GameObject go = Instantiate(prefab) as GameObject;
+			GameObject go = Instantiate(prefab);
 			OnInstantiateScreenPrefab(go);
 			OnCompileScreen(go, dbScreen);
 			OnShowScreen(dbScreen);

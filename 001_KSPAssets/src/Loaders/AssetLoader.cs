@@ -373,13 +373,13 @@ namespace KSPAssets.Loaders
 		private void CompileBundleDefinitions()
 		{
 			DirectoryInfo assetDir = new DirectoryInfo(CreateApplicationPath(assetDirectory));
-			int s1 = assetDir.FullName.Length + 1;
-			int s2 = assetExtension.Length + 1;
+			int nameStart = assetDir.FullName.Length + 1;
+			int extensionLength = assetExtension.Length + 1;
 
 			for (int i = 0; i < coreAndAutoloadDefinitions.Count; i++)
 			{
 				BundleDefinition currBundle = coreAndAutoloadDefinitions[i];
-				currBundle.name = currBundle.path.Substring(s1, currBundle.path.Length - s2 - s1).Replace('\\', '/');
+				currBundle.name = currBundle.path.Substring(nameStart, currBundle.path.Length - extensionLength - nameStart).Replace('\\', '/');
 
 				for (int j = 0; j < currBundle.assets.Count; j++)
 				{
