@@ -86,8 +86,8 @@ namespace KerbalEyelidMod {
     }
 
     public class EyelidLogic : MonoBehaviour {
-        private GameObject _l, _r;
-        private Transform _lTarget, _rTarget;
+        private GameObject _leftLid, _rightLid;
+        private Transform _leftEye, _rightEye;
         private Animator _kerbalAnim; // Reference to Kerbal's native animator
         public bool sleeping = false;
         private float _blinkFactor = 0;
@@ -114,8 +114,8 @@ namespace KerbalEyelidMod {
 
                     // Any eyeball mesh whose name lacks "left" becomes the right lid; if two such
                     // meshes exist, the later one replaces the earlier.
-                    if (m.name.ToLower().Contains("left")) { _l = g; _lTarget = m.transform; }
-                    else { _r = g; _rTarget = m.transform; }
+                    if (m.name.ToLower().Contains("left")) { _leftLid = g; _leftEye = m.transform; }
+                    else { _rightLid = g; _rightEye = m.transform; }
                     // The lid is re-enabled by UpdateLid once the blink factor passes 0.01.
                     g.SetActive(false); // Initially hidden until blink triggers
                 }
@@ -146,8 +146,8 @@ namespace KerbalEyelidMod {
                 }
             }
 
-            UpdateLid(_l, _lTarget);
-            UpdateLid(_r, _rTarget);
+            UpdateLid(_leftLid, _leftEye);
+            UpdateLid(_rightLid, _rightEye);
         }
 
         void UpdateLid(GameObject lid, Transform target) {
@@ -166,7 +166,7 @@ namespace KerbalEyelidMod {
             lid.SetActive(_blinkFactor > 0.01f);
         }
 
-        System.Collections.IEnumerator DoBlink() {
+        IEnumerator DoBlink() {
             // The blink coroutine runs at 25 per second, five times the rate of the MoveTowards in
             // LateUpdate. That call pulls the factor toward 0 in the same frames, so the result is
             // whichever last wrote the factor. Both loops stop as soon as sleeping is set, leaving
